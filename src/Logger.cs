@@ -11,12 +11,14 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Xml;
 using System.Xml.Serialization;
 using System.IO;
 using System.Windows.Forms;
 using LoggerLibrary.LoggerService;
 using System.ComponentModel;
 using System.Threading;
+using System.ServiceModel;
 using SerializeDictionary;
 
 
@@ -244,9 +246,11 @@ namespace LoggerLibrary
                         // The whole list is written over the existing file each time, so the file
                         // always mirrors the current in-memory list, including entries already
                         // removed by uploads.
-                        TextWriter writer = new StreamWriter(GetLogFolder() + baseLogName);
-                        GetLoggerSerializer().Serialize(writer, this.logEntryList);
-                        writer.Close();
+                        // Closed even when Serialize throws, so the next attempt can open the file.
+                        using (TextWriter writer = new StreamWriter(GetLogFolder() + baseLogName))
+                        {
+                            GetLoggerSerializer().Serialize(writer, this.logEntryList);
+                        }
                         return;
                     }
                     catch (Exception ex)
@@ -285,10 +289,10 @@ namespace LoggerLibrary
                         {
                             //try to extract process ID out of the filename..
                             string name = f.Name;
-                            // Splitting on '-' and '.' makes "MyApp-1234.Log" into MyApp, 1234 and
-                            // Log, so index 1 is the process ID; if parsing fails, the catch below
-                            // is empty and the file is still collected.
-                            int pid = Int32.Parse(name.Split(new char[] { '-', '.' })[1]);
+                            // The text between "<app>-" and ".Log" is the process ID, e.g. 1234 in
+                            // "My-App-1234.Log"; if parsing fails, the catch below is empty and the
+                            // file is still collected.
+                            int pid = Int32.Parse(Path.GetFileNameWithoutExtension(name).Substring(this._applicationName.Length + 1));
 
                             //now see if that process is out there...
 
@@ -331,7 +335,9 @@ namespace LoggerLibrary
                     {
                         // Entries from every file are appended in file order to the shared list,
                         // so they are uploaded and saved by this instance from now on.
-                        LogEntryList fileList = (LogEntryList)GetLoggerSerializer().Deserialize(reader);
+                        // FlushToDisk saves control characters as character references, which the
+                        // reader accepts only without character checking.
+                        LogEntryList fileList = (LogEntryList)GetLoggerSerializer().Deserialize(XmlReader.Create(reader, new XmlReaderSettings { CheckCharacters = false }));
                         logEntryList.AddRange(fileList);
                         reader.Close();
 
@@ -374,7 +380,10 @@ namespace LoggerLibrary
                         // "Logger" are removed and the file rewritten before uploading.
                         if (string.Equals(this._applicationName, "LoggerTest"))
                         {
-                            this.logEntryList.RemoveAll(c => c.kvpParams.ContainsKey("Source") ? c.kvpParams["Source"].Contains("Logger") : false);
+                            lock (this)
+                            {
+                                this.logEntryList.RemoveAll(c => c.kvpParams.ContainsKey("Source") ? c.kvpParams["Source"].Contains("Logger") : false);
+                            }
                             FlushToDisk(3);
                         }
 
@@ -401,9 +410,11 @@ namespace LoggerLibrary
                             if (++uploaded % 10 == 0)
                                 FlushToDisk(3);
                         }
+                        ((ICommunicationObject)client).Close();
                     }
                     catch (Exception ex)
                     {
+                        ((ICommunicationObject)client).Abort();
                         // Any failure ends the loop for this run; the remaining entries are kept
                         // and the next timer tick starts again.
                         Trace("Exception: Logger.doUploadLogs:\n" + ex.Message);
@@ -456,7 +467,7 @@ namespace LoggerLibrary
 
         private void PingServer()
         {
-
+            ILoggerService client = null;
             try
             {
                 if (this.lastPing != null)
@@ -473,13 +484,14 @@ namespace LoggerLibrary
 
 
                 Stopwatch RTTWatch = new Stopwatch();
-                ILoggerService client = getClient();
+                client = getClient();
                 RTTWatch.Start();
                 System.DateTime t = client.GetServerTime();
                 RTTWatch.Stop();
                 //assume latency on the server->local side is the same as the local->server side..
                 System.DateTime servertime = t.Add(TimeSpan.FromMilliseconds(RTTWatch.ElapsedMilliseconds / 2));
                 System.DateTime localtime = DateTime.UtcNow;
+                ((ICommunicationObject)client).Close();
 
                 // The network call is made outside the lock; only the update of the shared offset
                 // and ping state is locked.
@@ -501,6 +513,8 @@ namespace LoggerLibrary
             }
             catch (Exception e)
             {
+                if (client != null)
+                    ((ICommunicationObject)client).Abort();
                 // After a failure lastPing and ServerTimeDifference keep their earlier values, so
                 // the next call tries the server again.
                 Trace(string.Format("Exception: Logger.PingServer:\n{0}", e.ToString()));

@@ -152,13 +152,15 @@ namespace LoggerLibrary.Tests
         {
             Logger earlier = new Logger("Reload", allowUpload: false);
             earlier.LogError("earlier");
+            // A control character, as in coloured console output, is saved as a character reference.
+            earlier.LogWarning("red \u001b[31m");
             earlier.FlushToDisk();
 
             Logger later = new Logger("Reload", allowUpload: false);
             later.LogError("later");
             later.FlushToDisk();
 
-            Assert.Equal(new[] { "earlier", "later" }, TestLog.Read(later, "Reload.Log").Select(e => e.entry));
+            Assert.Equal(new[] { "earlier", "red \u001b[31m", "later" }, TestLog.Read(later, "Reload.Log").Select(e => e.entry));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml;
 using System.Xml.Serialization;
 using LoggerLibrary;
 using Xunit;
@@ -41,7 +42,7 @@ namespace LoggerLibrary.Tests
             {
                 using (StreamReader reader = new StreamReader(FindFile(fileName)))
                 {
-                    return (Logger.LogEntryList)new XmlSerializer(typeof(Logger.LogEntryList)).Deserialize(reader);
+                    return (Logger.LogEntryList)new XmlSerializer(typeof(Logger.LogEntryList)).Deserialize(XmlReader.Create(reader, new XmlReaderSettings { CheckCharacters = false }));
                 }
             }
         }
