@@ -112,7 +112,7 @@ namespace LoggerLibrary
 
             // Runs PingServer off the calling thread so the blocking service call does not delay
             // construction and ServerTimeDifference is usually known before the first upload.
-            new Thread(new ThreadStart(anyThread)).Start();
+            new Thread(new ThreadStart(pingServerThread)).Start();
 
         }
 
@@ -801,7 +801,7 @@ namespace LoggerLibrary
 
 
 
-        private void anyThread()
+        private void pingServerThread()
         {
             PingServer();
         }
