@@ -783,15 +783,7 @@ namespace LoggerLibrary
                 if (ShowTraceOutput)
                 {
                     // Produces lines such as "{time} [MyApp] - message".
-                    string[] toOut = new string[6];
-                    toOut[0] = "{";
-                    toOut[1] = DateTime.Now.ToString();
-                    toOut[2] = "} [";
-                    toOut[3] = this._applicationName;
-                    toOut[4] = "] - ";
-                    toOut[5] = str;
-
-                    Debug.WriteLine(String.Concat(toOut));
+                    Debug.WriteLine("{" + DateTime.Now.ToString() + "} [" + this._applicationName + "] - " + str);
                 }
             }
             catch
