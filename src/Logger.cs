@@ -543,7 +543,7 @@ namespace LoggerLibrary
         /// </summary>
         protected virtual void Log(LogType type, SerializableDictionary<String, String> values, DateTime logTime)
         {
-            if (((int)type) > ((int)(this.LogLevel)))
+            if (type > this.LogLevel)
                 return;
 
             lock (this)
@@ -984,7 +984,7 @@ namespace LoggerLibrary
         }
 
         /// <summary>
-        /// Lower numbers are more severe; Log compares these values as integers against LogLevel.
+        /// Lower numbers are more severe; Log compares these values against LogLevel.
         /// </summary>
         public enum LogType : int
         {
