@@ -160,7 +160,7 @@ namespace LoggerLibrary
             }
         }
 
-        XmlSerializer xmllogger;
+        XmlSerializer loggerSerializer;
         /// <summary>
         /// Created on first use and cached, because building an XmlSerializer for a type is costly
         /// and the same instance serves both reading and writing.
@@ -168,12 +168,12 @@ namespace LoggerLibrary
         private XmlSerializer GetLoggerSerializer()
         {
             //wire up objects to serialize the log entries
-            if (xmllogger == null)
+            if (loggerSerializer == null)
             {
-                xmllogger = new XmlSerializer(typeof(LogEntryList));
+                loggerSerializer = new XmlSerializer(typeof(LogEntryList));
             }
 
-            return xmllogger;
+            return loggerSerializer;
         }
 
         /// <summary>
