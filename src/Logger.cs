@@ -968,9 +968,9 @@ namespace LoggerLibrary
                 logEntry += string.Format("Type: {0} ", this.type);
 
 
-                var x = this.kvpParams.Select(c => (c.Key + ": " + c.Value)).ToArray();
+                var parameters = this.kvpParams.Select(c => (c.Key + ": " + c.Value)).ToArray();
 
-                logEntry += string.Format("Parameters: {0} ", string.Join(", ", x));
+                logEntry += string.Format("Parameters: {0} ", string.Join(", ", parameters));
 
                 return logEntry;
 
